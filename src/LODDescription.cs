@@ -96,10 +96,6 @@ namespace MiroRen.Tools.RasterFileCreator
       bw.Write(mZLevel);
     }
 
-    /// <summary>
-    /// Reads only the first 28 bytes; the remaining 20 bytes are not consumed here, so the next
-    /// read starts inside this record.
-    /// </summary>
     public void Deserialize(BinaryReader br)
     {
       mGridWidth = br.ReadUInt32();
@@ -108,6 +104,13 @@ namespace MiroRen.Tools.RasterFileCreator
       mLODBoundingBox.Deserialize(br);
 
       mGridPointer = br.ReadUInt32();
+
+      mTilesExtern = br.ReadInt32() != 0;
+
+      mGridShift = br.ReadInt32();
+      mGridOffsetX = br.ReadInt32();
+      mGridOffsetY = br.ReadInt32();
+      mZLevel = br.ReadInt32();
     }
   }
 }

@@ -6,8 +6,8 @@ using System.Reflection;
 
 namespace MiroRen.Tools.RasterFileCreator {
     /// <summary>
-    /// Entry point of the command-line tool: a single argument is taken as an XML script, two or
-    /// more as folder patterns followed by key=value parameters.
+    /// Entry point of the command-line tool: a single argument is taken as a raster file (.urf) to
+    /// read or as an XML script, two or more as folder patterns followed by key=value parameters.
     /// </summary>
     class Program {
 
@@ -23,6 +23,7 @@ namespace MiroRen.Tools.RasterFileCreator {
                     Console.WriteLine();
                     Console.WriteLine("Usage:");
                     Console.WriteLine("RasterFileCreator.exe <XML script file>");
+                    Console.WriteLine("RasterFileCreator.exe <raster file.urf>  (prints it and extracts its tiles)");
                     Console.WriteLine();
                     Console.WriteLine("or:");
                     Console.WriteLine("RasterFileCreator.exe <folder ...> <key=value ...>");
@@ -92,6 +93,17 @@ namespace MiroRen.Tools.RasterFileCreator {
                 // still exits normally.
                 case 1:
                     try {
+                        if (Path.GetExtension(args[0]) == ".urf") {
+                            RasterFile rasterFile = new RasterFile();
+                            rasterFile.mFileSize = (uint)new FileInfo(args[0]).Length;
+                            using (BinaryReader br = new BinaryReader(File.OpenRead(args[0])))
+                                rasterFile.Deserialize(br);
+                            rasterFile.PrintInfo();
+                            string suffix;
+                            rasterFile.ExtractRawTileData(args[0], out suffix);
+                            rasterFile.PrintCommandLine(suffix);
+                            break;
+                        }
                         RasterFileCreator e1 = new RasterFileCreator();
                         e1.CreateFile(args[0]);
                     } catch (Exception e) {
