@@ -188,7 +188,8 @@ namespace MiroRen.Tools.RasterFileCreator {
                 .Append(" RasterType=").Append(mPreHeader.mFlags.mMapType.ToString())
                 .Append(" SourceFileExt=").Append(sourceFileExt)
                 .Append(" StoreFileSize=0")
-                .Append(" TileSize=").Append(mHeader.mHeaderSegment.mTileSize.ToString());
+                .Append(" TileSize=").Append(mHeader.mHeaderSegment.mTileSize.ToString())
+                .Append(" TilesExtern=").Append(mPreHeader.mFlags.mTilesExtern ? "1" : "0");
             if (mHeader.mHeaderSegment.mTransparencyFlag == 1)
                 cmd.Append(" Transparency=").Append(mHeader.mHeaderSegment.mTransparencyValue.ToString("X8"));
             Console.WriteLine();
