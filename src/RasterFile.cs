@@ -66,8 +66,9 @@ namespace MiroRen.Tools.RasterFileCreator {
             } else {
                 // store tiles external to separate files
                 // first collect tiledata in a temporay file and after that go over all lods to store them
-                string tmpTilesFile = mSavePath + "\\tilesInFiles.urg";
+                string tmpTilesFile = mSavePath + Path.DirectorySeparatorChar + "tilesInFiles.urg";
                 bool btileFileChanged = false;
+                Directory.CreateDirectory(mSavePath);
                 foreach (LOD lod in mLODs) {
                     if (!lod.mLODDescription.mTilesExtern) {
                         bool fileExists = File.Exists(tmpTilesFile);
@@ -78,18 +79,19 @@ namespace MiroRen.Tools.RasterFileCreator {
                         }
                         btileFileChanged = true; // file changes
                     } else {
-                        // External tile folder: <mSavePath>\<data version, 8 hex>\<format version,
-                        // 4 hex>.<zlevel minus grid shift, 2 hex>\, e.g. 5f000000\0001.0c\.
-                        string tilesDir = mSavePath + "\\" + String.Format("{0:x8}", mPreHeader.mDataVersion) + "\\"
+                        // External tile folder: <mSavePath>/<data version, 8 hex>/<format version,
+                        // 4 hex>.<zlevel minus grid shift, 2 hex>/, e.g. 5f000000/0001.0c/, joined
+                        // with the platform's directory separator.
+                        string tilesDir = mSavePath + Path.DirectorySeparatorChar + String.Format("{0:x8}", mPreHeader.mDataVersion) + Path.DirectorySeparatorChar
                                             + String.Format("{0:x4}", mPreHeader.mFormatVersion) + "."
                                             + String.Format("{0:x2}", lod.mLODDescription.mZLevel - lod.mLODDescription.mGridShift)
-                                            + "\\";
+                                            + Path.DirectorySeparatorChar;
                         for (uint x = 0; x < lod.mGrid.Width; x++) {
                             for (uint y = 0; y < lod.mGrid.Height; y++) {
                                 // Grid positions are shifted by their offset and then reduced by
                                 // mGridShift, so 2^shift adjacent cells share one file; e.g. with
                                 // shift 1, columns 4 and 5 both go to 00000002.
-                                string path = tilesDir + String.Format("{0:x8}", (x + lod.mLODDescription.mGridOffsetX) >> lod.mLODDescription.mGridShift) + "\\";
+                                string path = tilesDir + String.Format("{0:x8}", (x + lod.mLODDescription.mGridOffsetX) >> lod.mLODDescription.mGridShift) + Path.DirectorySeparatorChar;
                                 if (!Directory.Exists(path)) {
                                     Directory.CreateDirectory(path);
                                 }

@@ -61,6 +61,11 @@ namespace MiroRen.Tools.RasterFileCreator
                     // outer reader to the end of that element, so the LOD sibling search starts
                     // right after it.
                     ProcessMetaData(reader.ReadSubtree(), rasterFile);
+                    // External tiles go beside the output file, under its name less the extension.
+                    if (rasterFile.mPreHeader.mFlags.mTilesExtern)
+                    {
+                        rasterFile.mSavePath = outputFile.Substring(0, outputFile.Length - 4);
+                    }
 
                     // Read all LOD elements -------------------------------------------------------------------------------------
                     while (reader.ReadToNextSibling("LOD"))
