@@ -51,8 +51,9 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Run(FolderArgs(Path.Combine(mDir, "LOD1"), "OutputFile=" + outputFile));
             string error = Run(FolderArgs(Path.Combine(mDir, "LOD2"), "OutputFile=" + outputFile));
 
-            Assert.Equal(new[] { 2, 2, 0, 0, 512, 512 }, Ints(File.ReadAllBytes(outputFile), 60, 6));
-            Assert.Equal(new[] { 0, -1, -1, 8 }, Ints(File.ReadAllBytes(outputFile), 108, 4));
+            byte[] data = File.ReadAllBytes(outputFile);
+            Assert.Equal(new[] { 2, 2, 0, 0, 512, 512 }, Ints(data, 60, 6));
+            Assert.Equal(new[] { 0, -1, -1, 8 }, Ints(data, 108, 4));
             Assert.Contains("\nError occurred: The input string 'a' was not in a correct format.", error);
         }
 
