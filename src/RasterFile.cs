@@ -232,12 +232,13 @@ namespace MiroRen.Tools.RasterFileCreator {
                 Grid grid = lod.mGrid;
                 for (uint gy = 0; gy < grid.Height; gy++) {
                     for (uint gx = 0; gx < grid.Width; gx++) {
-                        // Grid rows count from the bottom, while file names count from the top,
-                        // e.g. in a grid of height 10, gy 0 is named row 009.
+                        // File names carry the grid row, as the folder form reads them; ty counts
+                        // the rows from the top for the world file, e.g. in a grid of height 10,
+                        // gy 0 is ty 9.
                         uint ty = grid.Height - 1 - gy;
                         Tile tile = grid.GetTile(gx, gy);
                         if (tile != null) {
-                            string fn = lodDir + Path.DirectorySeparatorChar + gx.ToString("D3") + "_" + ty.ToString("D3");
+                            string fn = lodDir + Path.DirectorySeparatorChar + gx.ToString("D3") + "_" + gy.ToString("D3");
                             using (StreamWriter sw = new StreamWriter(fn + ".txt")) {
                                 sw.WriteLine("x=" + tile.mX);
                                 sw.WriteLine("y=" + tile.mY);
@@ -254,9 +255,8 @@ namespace MiroRen.Tools.RasterFileCreator {
                                 sw.WriteLine((-lod.mLODDescription.TileHeight / mHeader.mHeaderSegment.mTileSize).ToString(CultureInfo.InvariantCulture));
                                 sw.WriteLine((lod.mLODDescription.mLODBoundingBox.mGeoLeft + lod.mLODDescription.TileWidth * gx).ToString(CultureInfo.InvariantCulture));
                                 // The tile's upper edge is taken from the LOD's upper bound, one
-                                // tile height per row counted from the top, and a further
-                                // one-pixel height.
-                                sw.WriteLine((lod.mLODDescription.mLODBoundingBox.mGeoUpper - lod.mLODDescription.TileHeight / mHeader.mHeaderSegment.mTileSize - lod.mLODDescription.TileHeight * ty).ToString(CultureInfo.InvariantCulture));
+                                // tile height per row counted from the top.
+                                sw.WriteLine((lod.mLODDescription.mLODBoundingBox.mGeoUpper - lod.mLODDescription.TileHeight * ty).ToString(CultureInfo.InvariantCulture));
                             }
                             using (FileStream fsSrc = new FileStream(urfFileName, FileMode.Open, FileAccess.Read)) {
                                 // CreateNew throws if the tile file already exists, so extracting

@@ -203,12 +203,12 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Assert.Contains("LOD02\n  LODDescription\n    GridWidth=2\n    GridHeight=1\n", output);
             Assert.Contains("    NonEmptyCells=4\n", output);
             Assert.Contains("    NonEmptyCells=2\n", output);
-            // LOD01 holds the narrower tiles of LOD2; the rows of the extracted names count from the top
+            // LOD01 holds the narrower tiles of LOD2; the extracted tiles carry the names of their sources
             for (int col = 0; col < 2; col++)
             {
                 for (int row = 0; row < 2; row++)
                 {
-                    Assert.Equal("LOD2:" + col + "_" + row, File.ReadAllText(Path.Combine(outDir, "LOD01", "00" + col + "_00" + (1 - row) + ".png")));
+                    Assert.Equal("LOD2:" + col + "_" + row, File.ReadAllText(Path.Combine(outDir, "LOD01", "00" + col + "_00" + row + ".png")));
                 }
                 Assert.Equal("LOD1:" + col + "_0", File.ReadAllText(Path.Combine(outDir, "LOD02", "00" + col + "_000.png")));
             }
@@ -228,11 +228,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             {
                 Directory.SetCurrentDirectory(current);
             }
-            byte[] first = File.ReadAllBytes(outputFile);
-            byte[] again = File.ReadAllBytes(Path.Combine(outDir, "out.urf"));
-            Assert.Equal(first.Skip(2).Take(2), again.Skip(2).Take(2));
-            Assert.Equal(Ints(first, 12, 3), Ints(again, 12, 3));
-            Assert.Equal(Tiles(first), Tiles(again));
+            Assert.Equal(File.ReadAllBytes(outputFile), File.ReadAllBytes(Path.Combine(outDir, "out.urf")));
         }
 
         [Fact]
@@ -244,7 +240,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             string output = Run(outputFile);
 
             Assert.Contains("    CellCount=4\n    NonEmptyCells=2\n", output);
-            Assert.Equal(new[] { "000_001.png", "001_000.png" }, Directory.GetFiles(Path.Combine(mDir, "LOD01"), "*.png").Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "000_000.png", "001_001.png" }, Directory.GetFiles(Path.Combine(mDir, "LOD01"), "*.png").Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]
@@ -254,11 +250,6 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             File.WriteAllText(file, "this is no raster file, only some text");
 
             Assert.Contains("\nError occurred: PreHeader: Wrong file format version!", Run(file));
-        }
-
-        private static string[] Tiles(byte[] data)
-        {
-            return System.Text.RegularExpressions.Regex.Matches(Encoding.ASCII.GetString(data), "LOD[12]:[01]_[01]").Select(m => m.Value).OrderBy(t => t).ToArray();
         }
     }
 }
