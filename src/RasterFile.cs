@@ -71,10 +71,10 @@ namespace MiroRen.Tools.RasterFileCreator {
                 Directory.CreateDirectory(mSavePath);
                 foreach (LOD lod in mLODs) {
                     if (!lod.mLODDescription.mTilesExtern) {
-                        bool fileExists = File.Exists(tmpTilesFile);
-                        // Append mode lets several internal LODs add to the same temporary file; a
-                        // leftover file from an earlier run would be appended to as well.
-                        using (BinaryWriter bwTiles = new BinaryWriter(new FileStream(tmpTilesFile, (fileExists ? FileMode.Append : FileMode.Create)))) {
+                        // Append mode lets several internal LODs add to the same temporary file; the
+                        // first one creates it anew, so a leftover file from an earlier run is
+                        // overwritten.
+                        using (BinaryWriter bwTiles = new BinaryWriter(new FileStream(tmpTilesFile, (btileFileChanged ? FileMode.Append : FileMode.Create)))) {
                             lod.mGrid.SerializeTiles(bwTiles, 0, 0, lod.mGrid.Height, lod.mGrid.Width, true);
                         }
                         btileFileChanged = true; // file changes
@@ -121,15 +121,18 @@ namespace MiroRen.Tools.RasterFileCreator {
                 if (btileFileChanged) { // if we had any tile in the temporary file, go on
                     // move tiledata
                     BinaryReader bt = new BinaryReader(new FileStream(tmpTilesFile, FileMode.Open));
-                    byte[] buff = new byte[128];
-                    int byteRead = 1;
-                    while (byteRead != 0) {
-                        byteRead = bt.Read(buff, 0, 128);
-                        if (byteRead > 0)
-                            bw.Write(buff, 0, byteRead);
-                    } // while (byteRead!=0)
-                    bt.Close();
-                    File.Delete(tmpTilesFile); // remove temporary file, all tiledata now saved in urf
+                    try {
+                        byte[] buff = new byte[128];
+                        int byteRead = 1;
+                        while (byteRead != 0) {
+                            byteRead = bt.Read(buff, 0, 128);
+                            if (byteRead > 0)
+                                bw.Write(buff, 0, byteRead);
+                        } // while (byteRead!=0)
+                    } finally {
+                        bt.Close();
+                        File.Delete(tmpTilesFile); // remove temporary file, all tiledata now saved in urf
+                    }
                 }
             }
         }
@@ -279,12 +282,12 @@ namespace MiroRen.Tools.RasterFileCreator {
         }
 
         /// <summary>
-        /// Uses local time instead of UTC, so the value is shifted by the machine's time-zone
-        /// offset; Convert.ToUInt32 throws once the seconds pass the uint range.
+        /// Seconds since January 1, 1970 UTC; Convert.ToUInt32 throws once the seconds pass the
+        /// uint range.
         /// </summary>
         private uint GetUnixTimestamp() {
             DateTime unixEpoch = new DateTime(1970, 1, 1);
-            DateTime timeNow = DateTime.Now;
+            DateTime timeNow = DateTime.UtcNow;
             TimeSpan diff = new TimeSpan(timeNow.Ticks - unixEpoch.Ticks);
             return Convert.ToUInt32(diff.TotalSeconds);
         }

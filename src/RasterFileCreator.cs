@@ -622,7 +622,7 @@ namespace MiroRen.Tools.RasterFileCreator
             // set data version as time stamp of generated file
             {
                 // make relative from unix time stamp with the origin = 01-01-1970
-                DateTime utcTime0 = new DateTime(1970, 1, 1);
+                DateTime utcTime0 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
                 // make absolute again
                 System.DateTime utcTime = utcTime0.AddSeconds(fileTimestamp);
@@ -661,9 +661,9 @@ namespace MiroRen.Tools.RasterFileCreator
             {
                 // not a number -> consider s as date -> compute time difference from epoch time start (January 1st, 1970)
                 DateTime date0 = new DateTime(1970, 1, 1);
-                // The date string is parsed with the current culture. An unparsable string throws
-                // out of this method.
-                DateTime date = Convert.ToDateTime(s);
+                // The date string is parsed with the current culture as local time and taken to
+                // UTC. An unparsable string throws out of this method.
+                DateTime date = Convert.ToDateTime(s).ToUniversalTime();
                 var difference = (date.Ticks - date0.Ticks);
                 double seconds = new TimeSpan(difference).TotalSeconds;
 
@@ -781,13 +781,15 @@ namespace MiroRen.Tools.RasterFileCreator
             psi.RedirectStandardError = true;
             psi.RedirectStandardOutput = true;
             psi.UseShellExecute = false;
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo = psi;
             p.Start();
 
-            // read error stream content into string (then standard output stream)
-            string errMsg = p.StandardError.ReadToEnd();
+            // read error stream content into string while the standard output stream is read, so
+            // that neither pipe fills up and blocks the converter
+            System.Threading.Tasks.Task<string> errTask = p.StandardError.ReadToEndAsync();
             string stdOut = p.StandardOutput.ReadToEnd();
+            string errMsg = errTask.Result;
 
             // console output?
             if (!String.IsNullOrEmpty(stdOut))
@@ -876,7 +878,9 @@ namespace MiroRen.Tools.RasterFileCreator
         private HashSet<string> FindExcludeFiles(string fileMask)
         {
             // locate ALL mentioned list files
-            List<string> excludeFiles = new List<string>(Directory.GetFiles(Path.GetDirectoryName(fileMask), Path.GetFileName(fileMask)));
+            // A bare file name has no directory part and is looked for in the current directory.
+            string maskDir = Path.GetDirectoryName(fileMask);
+            List<string> excludeFiles = new List<string>(Directory.GetFiles(maskDir == "" ? "." : maskDir, Path.GetFileName(fileMask)));
             if (excludeFiles.Count == 0)
             {
                 return null;
@@ -896,7 +900,7 @@ namespace MiroRen.Tools.RasterFileCreator
                     content[i] = content[i].Replace('/', Path.DirectorySeparatorChar);
 
                     // Blank lines are dropped, because an empty entry would match every file in
-                    // the Contains check below.
+                    // the name check of FindFiles.
                     if (content[i] != "")
                     {
                         // revert to stripped relative paths
@@ -957,8 +961,9 @@ namespace MiroRen.Tools.RasterFileCreator
                     // Relative include entries resolve against the working directory, not baseDir.
                     string absIncludeFile = Path.GetFullPath(Path.ChangeExtension(includeFile, ext));
 
-                    // ensure that absolute include file starts within base dir
-                    if (absIncludeFile.StartsWith(baseDir))
+                    // ensure that absolute include file starts within base dir, not in a sibling
+                    // folder whose name begins with the same letters
+                    if (absIncludeFile.StartsWith(baseDir + Path.DirectorySeparatorChar))
                     {
                         // add existing files to file list
                         if (File.Exists(absIncludeFile))
@@ -978,9 +983,11 @@ namespace MiroRen.Tools.RasterFileCreator
                 {
                     foreach (string excludeFile in excludeFiles)
                     {
-                        // Exclusion is a substring match on the full path. For example, the entry
-                        // "lod1\\5_7" also removes "lod1\\5_70".
-                        if (files[i].Contains(excludeFile))
+                        // The entry must match the whole end of the path without extension, from a
+                        // separator on. For example, the entry "lod1/5_7" removes "lod1/5_7.png"
+                        // but not "lod1/5_70.png" or "xlod1/5_7.png".
+                        string name = Path.ChangeExtension(files[i], null);
+                        if (name == excludeFile || name.EndsWith(Path.DirectorySeparatorChar + excludeFile))
                         {
                             files.RemoveAt(i);
                             break;

@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MiroRen.Tools.RasterFileCreator.Tests
@@ -73,7 +74,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Assert.Equal(new[] { 140 }, Ints(data, 4, 1));
             int fileHeaderSize = Ints(data, 8, 1)[0];
             Assert.Equal(new[] { (int)seconds, 1, 2, 0, 0, 512, 512 }, Ints(data, 12, 7));
-            Assert.Equal(new DateTime(1970, 1, 1).AddSeconds(seconds), File.GetLastWriteTime(outputFile));
+            Assert.Equal(new DateTime(1970, 1, 1).AddSeconds(seconds), File.GetLastWriteTimeUtc(outputFile));
 
             MemoryStream header = new MemoryStream();
             using (ZLibStream zlib = new ZLibStream(new MemoryStream(data, 40, fileHeaderSize), CompressionMode.Decompress))
@@ -100,12 +101,26 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             string kept = WriteTile("LOD1", 0, 0, 1);
             WriteTile("LOD1", 1, 0, 1);
             WriteTile("LOD1", 1, 1, 1);
+            // a tile whose name begins with the excluded one's, and a folder whose name begins with LOD1
+            WriteTile("LOD1", 1, 10, 1);
+            string wide = WriteTile("LOD10", 0, 0, 2);
             File.WriteAllText(Path.Combine(mDir, "exclude1.txt"), Path.Combine("LOD1", "1_1.png") + "\n\n");
-            File.WriteAllText(Path.Combine(mDir, "include.txt"), kept + "\n");
+            File.WriteAllText(Path.Combine(mDir, "include.txt"), kept + "\n" + wide + "\n");
             string outputFile = Path.Combine(mDir, "out.urf");
             string[] args = FolderArgs(Path.Combine(mDir, "LOD*"), "OutputFile=" + outputFile);
 
-            string excluded = Run(args.Append("Exclude=" + Path.Combine(mDir, "exclude*.txt")).ToArray());
+            // the exclude mask is a bare file name, looked for in the current directory
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(mDir);
+            string excluded;
+            try
+            {
+                excluded = Run(args.Append("Exclude=exclude*.txt").ToArray());
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
             string excludedData = File.ReadAllText(outputFile);
             string included = Run(args.Append("Include=" + Path.Combine(mDir, "include.txt")).ToArray());
             string includedData = File.ReadAllText(outputFile);
@@ -113,9 +128,10 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Assert.Contains("Found 1 files to exclude.", excluded);
             Assert.Contains("LOD1:0_0", excludedData);
             Assert.Contains("LOD1:1_0", excludedData);
-            Assert.DoesNotContain("LOD1:1_1", excludedData);
-            Assert.Contains("Found 1 files to include.", included);
-            Assert.EndsWith("LOD1:0_0", includedData);
+            Assert.Contains("LOD1:1_10", excludedData);
+            Assert.DoesNotContain("LOD1:1_1LOD", excludedData);
+            Assert.Contains("Found 2 files to include.", included);
+            Assert.EndsWith("LOD1:0_0LOD10:0_0", includedData);
             Assert.DoesNotContain("LOD1:1_", includedData);
         }
 
@@ -130,7 +146,10 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             {
                 string[] args = FolderArgs(Path.Combine(mDir, "LOD*"), "OutputFile=" + outputFile, "SourceFileExt=tif", "DestFileExt=png");
 
-                string converted = Run(args.Append("Converter=cp {0} {1} && echo {2} {3} {4} {5}").ToArray());
+                // the converter writes more than a pipe holds to its standard output
+                Task<string> conversion = Task.Run(() => Run(args.Append("Converter=cp {0} {1} && echo {2} {3} {4} {5} && seq 30000").ToArray()));
+                Assert.True(conversion.Wait(TimeSpan.FromMinutes(1)), "The converter's output blocks the tool.");
+                string converted = conversion.Result;
                 byte[] data = File.ReadAllBytes(outputFile);
                 string failed = Run(args.Append("Converter=false {0}").ToArray());
 
@@ -151,7 +170,9 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             WriteTwoLODs(1);
             File.WriteAllText(Path.Combine(mDir, "LOD2", "lod.met"), "TilesExtern\n1\nGridShift\n1\nGridOffsetX\n4\nGridOffsetY\n2\nZLevel\n12\n");
             string outputFile = Path.Combine(mDir, "outdir", "ext.urf");
-            Directory.CreateDirectory(Path.GetDirectoryName(outputFile));
+            // a temporary tile file left over from a failed run
+            Directory.CreateDirectory(Path.Combine(mDir, "outdir", "ext"));
+            File.WriteAllText(Path.Combine(mDir, "outdir", "ext", "tilesInFiles.urg"), "STALE");
 
             string output = Run(FolderArgs(Path.Combine(mDir, "LOD*"), "OutputFile=" + outputFile, "TilesExtern=1", "DataVersion=86400"));
 
@@ -163,6 +184,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Assert.Equal(new[] { 2, 2, 0, 0, 512, 512, 116, 1, 1, 4, 2, 12 }, Ints(data, 60, 12));
             Assert.Equal(new[] { 0, 16, 8, 24, 0 }, Ints(data, 156, 5));
             Assert.EndsWith("LOD1:0_0", File.ReadAllText(outputFile));
+            Assert.DoesNotContain("STALE", File.ReadAllText(outputFile));
 
             // with the meta file in the LOD of the wider tiles, the narrower ones are packed first
             File.Move(Path.Combine(mDir, "LOD2", "lod.met"), Path.Combine(mDir, "LOD1", "lod.met"));
