@@ -110,17 +110,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             string[] args = FolderArgs(Path.Combine(mDir, "LOD*"), "OutputFile=" + outputFile);
 
             // the exclude mask is a bare file name, looked for in the current directory
-            string current = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(mDir);
-            string excluded;
-            try
-            {
-                excluded = Run(args.Append("Exclude=exclude*.txt").ToArray());
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(current);
-            }
+            string excluded = RunIn(mDir, args.Append("Exclude=exclude*.txt").ToArray());
             string excludedData = File.ReadAllText(outputFile);
             string included = Run(args.Append("Include=" + Path.Combine(mDir, "include.txt")).ToArray());
             string includedData = File.ReadAllText(outputFile);
@@ -129,7 +119,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Assert.Contains("LOD1:0_0", excludedData);
             Assert.Contains("LOD1:1_0", excludedData);
             Assert.Contains("LOD1:1_10", excludedData);
-            Assert.DoesNotContain("LOD1:1_1LOD", excludedData);
+            Assert.DoesNotContain("LOD1:1_1", excludedData.Replace("LOD1:1_10", ""));
             Assert.Contains("Found 2 files to include.", included);
             Assert.EndsWith("LOD1:0_0LOD10:0_0", includedData);
             Assert.DoesNotContain("LOD1:1_", includedData);
@@ -240,16 +230,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Assert.Contains(" SourceFileExt=.png ", command);
             Assert.Contains(" TilesExtern=0", command);
 
-            string current = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(outDir);
-            try
-            {
-                Assert.DoesNotContain("Error", Run(command.Trim().Split(' ').Skip(1).ToArray()));
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(current);
-            }
+            Assert.DoesNotContain("Error", RunIn(outDir, command.Trim().Split(' ').Skip(1).ToArray()));
             Assert.Equal(File.ReadAllBytes(outputFile), File.ReadAllBytes(Path.Combine(outDir, "out.urf")));
         }
 

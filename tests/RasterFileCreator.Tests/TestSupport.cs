@@ -50,6 +50,23 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
         }
 
         /// <summary>
+        /// Runs Program.Main as Run does, with the given folder as the current directory.
+        /// </summary>
+        protected static string RunIn(string dir, params string[] args)
+        {
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            try
+            {
+                return Run(args);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+        }
+
+        /// <summary>
         /// The stubs/ folder of the project, found upwards from the test's output folder.
         /// </summary>
         protected static string StubsFolder()
