@@ -981,12 +981,12 @@ namespace MiroRen.Tools.RasterFileCreator
                 // unvisited.
                 for (int i = files.Count; --i >= 0; )
                 {
+                    string name = Path.ChangeExtension(files[i], null);
                     foreach (string excludeFile in excludeFiles)
                     {
                         // The entry must match the whole end of the path without extension, from a
                         // separator on. For example, the entry "lod1/5_7" removes "lod1/5_7.png"
                         // but not "lod1/5_70.png" or "xlod1/5_7.png".
-                        string name = Path.ChangeExtension(files[i], null);
                         if (name == excludeFile || name.EndsWith(Path.DirectorySeparatorChar + excludeFile))
                         {
                             files.RemoveAt(i);
