@@ -58,7 +58,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
 
         [Theory]
         [InlineData("86400", 86400u)]
-        [InlineData("2020-01-02 03:04:05", 1577934245u)]
+        [InlineData("2020-01-02T03:04:05Z", 1577934245u)]
         public void FoldersWriteSortedLODsWithCompressedHeaderAndDataVersion(string dataVersion, uint seconds)
         {
             // LOD1 has tiles 512 wide over (0, 0, 1024, 512), LOD2 tiles 256 wide over (0, 0, 512, 512)
