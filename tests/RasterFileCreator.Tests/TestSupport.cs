@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using Xunit;
@@ -87,11 +88,7 @@ namespace MiroRen.Tools.RasterFileCreator.Tests
             Dictionary<string, string> values = new Dictionary<string, string>();
             foreach (string key in new[] { "CompressHeader=0", "Encryption=0", "ImageFormat=2", "PixelFormat=0", "RasterType=1",
                                            "MinResolution=1", "MaxResolution=2", "SourceFileExt=png", "StoreFileSize=0",
-                                           "TileSize=256", "TilesExtern=0" })
-            {
-                values[key.Split('=')[0]] = key;
-            }
-            foreach (string key in keys)
+                                           "TileSize=256", "TilesExtern=0" }.Concat(keys))
             {
                 values[key.Substring(0, key.IndexOf('='))] = key;
             }
