@@ -29,7 +29,7 @@ namespace MiroRen.Tools.RasterFileCreator
     public void PrepareForSerialization(List<LOD> lods, bool compressed)
     {
       // The level count is stored as a ushort.
-      if (lods.Count > 65535)
+      if (lods.Count > ushort.MaxValue)
       {
         throw new Exception("Too many LODs in the file.");
       }

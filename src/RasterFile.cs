@@ -144,7 +144,7 @@ namespace MiroRen.Tools.RasterFileCreator {
         public void Deserialize(BinaryReader br) {
             mPreHeader.Deserialize(br);
             mHeader.PrepareForDeserialization(mPreHeader.mFlags.mIsHeaderCompressed, mPreHeader.mUncompressedHeaderSize,
-                mPreHeader.mFileHeaderSize, mFileSize - 40 - mPreHeader.mFileHeaderSize);
+                mPreHeader.mFileHeaderSize, mFileSize - PreHeader.SERIALIZED_SIZE - mPreHeader.mFileHeaderSize);
             mHeader.Deserialize(br);
             mLODs.Clear();
             mLODs.AddRange(mHeader.mDeserializedLODs);
@@ -268,7 +268,7 @@ namespace MiroRen.Tools.RasterFileCreator {
                                     // Tile offsets are relative to the start of the tile data,
                                     // which begins after the 40-byte pre-header and the stored
                                     // header.
-                                    fsSrc.Seek(40 + mPreHeader.mFileHeaderSize + tile.mDeserializedPtr, SeekOrigin.Begin);
+                                    fsSrc.Seek(PreHeader.SERIALIZED_SIZE + mPreHeader.mFileHeaderSize + tile.mDeserializedPtr, SeekOrigin.Begin);
                                     byte[] data = new byte[tile.mTileContentSize];
                                     if (fsSrc.Read(data, 0, (int)tile.mTileContentSize) != tile.mTileContentSize)
                                         throw new ApplicationException("RasterFile.ExtractRawTileData: Error while writing binary data!");
