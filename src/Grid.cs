@@ -207,7 +207,7 @@ namespace MiroRen.Tools.RasterFileCreator
           Tile t = mTileGrid[h, w];
           if (t == null)
           {
-            bw.Write((int)-1);
+            bw.Write(-1);
           }
           else
           {

@@ -153,8 +153,7 @@ namespace MiroRen.Tools.RasterFileCreator
       byte[] data = new byte[mUncompressedSize];
       if (mCompressedSize == uint.MaxValue)
       {
-        int length;
-        length = br.Read(data, 0, (int)mUncompressedSize);
+        int length = br.Read(data, 0, (int)mUncompressedSize);
         if (length != mUncompressedSize)
         {
           throw new ApplicationException("Header: Error reading uncompressed header!");
@@ -163,8 +162,7 @@ namespace MiroRen.Tools.RasterFileCreator
       else
       {
         byte[] compressedData = new byte[mCompressedSize];
-        int length;
-        length = br.Read(compressedData, 0, (int)mCompressedSize);
+        int length = br.Read(compressedData, 0, (int)mCompressedSize);
         if (length != mCompressedSize)
         {
           throw new ApplicationException("Header: Error reading compressed header!");
@@ -303,18 +301,13 @@ namespace MiroRen.Tools.RasterFileCreator
 
       unsafe
       {
-        var arr = mUncompressedMemStr.ToArray();
-        fixed (byte* pfixc = arr, pfixd = mCompressedData)
+        fixed (byte* sourcePtr = mUncompressedMemStr.ToArray(), destPtr = mCompressedData)
         {
-          IntPtr source = new IntPtr(pfixc);
-          IntPtr dest = new IntPtr(pfixd);
+          int status = zlib.compress(new IntPtr(destPtr), ref mCompressedSize, new IntPtr(sourcePtr), sourceLength);
+          if (status != zlib.Z_OK)
           {
-            int status = zlib.compress(dest, ref mCompressedSize, source, sourceLength);
-            if (status != zlib.Z_OK)
-            {
-              mCompressedData = null;
-              throw new Exception("Compression of the header failed with error code: " + status);
-            }
+            mCompressedData = null;
+            throw new Exception("Compression of the header failed with error code: " + status);
           }
         }
       }

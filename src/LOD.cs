@@ -11,7 +11,7 @@ namespace MiroRen.Tools.RasterFileCreator
     public LOD(LODDescription lodDescription)
     {
       mLODDescription = lodDescription;
-      mGrid = new Grid((uint)lodDescription.mGridWidth, (uint)lodDescription.mGridHeight);
+      mGrid = new Grid(lodDescription.mGridWidth, lodDescription.mGridHeight);
     }
 
   }

@@ -15,8 +15,7 @@ namespace MiroRen.Tools.RasterFileCreator
     public LodData(int geoLeft, int geoLower, int geoRight, int geoUpper,
             uint gridColMin, uint gridRowMin, uint gridColMax, uint gridRowMax)
     {
-      mBoundingBox = new MiroRen.Tools.RasterFileCreator.BoundingBox(
-          geoLeft, geoLower, geoRight, geoUpper);
+      mBoundingBox = new BoundingBox(geoLeft, geoLower, geoRight, geoUpper);
 
       mGridColMin = gridColMin;
       mGridRowMin = gridRowMin;

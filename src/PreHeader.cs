@@ -27,7 +27,7 @@ namespace MiroRen.Tools.RasterFileCreator
       {
         ushort flags = br.ReadUInt16();
 
-        if ((ushort)(flags >> 12) != FILE_CONTENT_TYPE)
+        if ((flags >> 12) != FILE_CONTENT_TYPE)
         {
           throw new ApplicationException("PreHeader: Flags: Wrong file content type!");
         }
@@ -35,7 +35,7 @@ namespace MiroRen.Tools.RasterFileCreator
         mMapType = (ushort)((flags >> 4) & 0xff);
 
         // Bits 1 to 3 must be zero or the file is rejected.
-        if ((ushort)((flags >> 1) & 7) != 0)
+        if (((flags >> 1) & 7) != 0)
         {
           throw new ApplicationException("PreHeader: Flags: Reserved bits not null!");
         }

@@ -168,13 +168,11 @@ namespace MiroRen.Tools.RasterFileCreator {
         static string GetVersioNumber() {
             string ver = "";
             Assembly curAssembly = Assembly.GetExecutingAssembly();
-            // This value is never used in building the returned string.
-            DateTime lastModified = File.GetLastWriteTime(curAssembly.ManifestModule.FullyQualifiedName);
             System.Attribute[] infoAttribute =
                (System.Attribute[])curAssembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false);
             AssemblyInformationalVersionAttribute versionAttribute = null;
             if (infoAttribute.Length > 0 && infoAttribute[0] != null) {
-                versionAttribute = (infoAttribute[0] as AssemblyInformationalVersionAttribute);
+                versionAttribute = infoAttribute[0] as AssemblyInformationalVersionAttribute;
             }
             if (versionAttribute != null) {
                 ver = versionAttribute.InformationalVersion;

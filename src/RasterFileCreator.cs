@@ -866,8 +866,7 @@ namespace MiroRen.Tools.RasterFileCreator
         /// <param name="row">Extracted row as output.</param>
         private void ExtractColAndRow(string imageName, out UInt32 col, out UInt32 row)
         {
-            string s1, s2;
-            ExtractColAndRow(imageName, out col, out row, out s1, out s2);
+            ExtractColAndRow(imageName, out col, out row, out _, out _);
         }
 
         /// <summary>
