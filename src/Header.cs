@@ -175,8 +175,8 @@ namespace MiroRen.Tools.RasterFileCreator
             {
               fixed (byte* compressedDataPtr = compressedData)
               {
-                uint unprocessedDataLength = mUncompressedSize;
-                int returnValue = zlib.uncompress(new IntPtr(dataPtr), ref unprocessedDataLength, new IntPtr(compressedDataPtr), mCompressedSize);
+                uint uncompressedLength = mUncompressedSize;
+                int returnValue = zlib.uncompress(new IntPtr(dataPtr), ref uncompressedLength, new IntPtr(compressedDataPtr), mCompressedSize);
 
                 // Both the status and the produced length must match the recorded uncompressed
                 // size.
@@ -184,7 +184,7 @@ namespace MiroRen.Tools.RasterFileCreator
                 {
                   throw new ApplicationException("Header: Error in zlib.uncompress!");
                 }
-                else if (unprocessedDataLength != mUncompressedSize)
+                else if (uncompressedLength != mUncompressedSize)
                 {
                   throw new ApplicationException("Header: zlib.uncompress: unexpected size!");
                 }

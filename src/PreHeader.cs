@@ -86,8 +86,8 @@ namespace MiroRen.Tools.RasterFileCreator
 
     public void Deserialize(BinaryReader br)
     {
-      ushort i = br.ReadUInt16();
-      if (i != PreHeader.FILE_FORMAT_VERSION)
+      ushort formatVersion = br.ReadUInt16();
+      if (formatVersion != PreHeader.FILE_FORMAT_VERSION)
       {
         throw new ApplicationException("PreHeader: Wrong file format version!");
       }

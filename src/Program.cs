@@ -13,7 +13,7 @@ namespace MiroRen.Tools.RasterFileCreator {
 
         static void Main(string[] args) {
 
-            System.Console.WriteLine("RasterFileCreator V" + GetVersioNumber());
+            System.Console.WriteLine("RasterFileCreator V" + GetVersionNumber());
 
             // The argument count alone picks the mode, so a lone folder without any keys is
             // treated as a script file name.
@@ -104,15 +104,15 @@ namespace MiroRen.Tools.RasterFileCreator {
                             rasterFile.PrintCommandLine(suffix);
                             break;
                         }
-                        RasterFileCreator e1 = new RasterFileCreator();
-                        e1.CreateFile(args[0]);
+                        RasterFileCreator rasterFileCreator = new RasterFileCreator();
+                        rasterFileCreator.CreateFile(args[0]);
                     } catch (Exception e) {
                         Console.WriteLine("Error occurred: " + e.Message);
                     }
                     break;
                 default:
                     try {
-                        RasterFileCreator r = new RasterFileCreator();
+                        RasterFileCreator rasterFileCreator = new RasterFileCreator();
                         List<string> argsList = new List<string>(args);
                         // remove empty args, e.g. if an install program does not fill it
                         for (int i = argsList.Count - 1; i >= 0; i--) {
@@ -152,7 +152,7 @@ namespace MiroRen.Tools.RasterFileCreator {
                             if (Directory.Exists(path))
                                 folders.AddRange(Directory.GetDirectories(path, filter));
                         }
-                        r.CreateFile(folders, argDictionary);
+                        rasterFileCreator.CreateFile(folders, argDictionary);
                     } catch (Exception e) {
                         Console.WriteLine("Error occurred: " + e.Message);
                     }
@@ -165,7 +165,7 @@ namespace MiroRen.Tools.RasterFileCreator {
         /// Prefers the informational version attribute and falls back to Major.Minor of the
         /// assembly version, e.g. "2.1".
         /// </summary>
-        static string GetVersioNumber() {
+        static string GetVersionNumber() {
             string ver = "";
             Assembly curAssembly = Assembly.GetExecutingAssembly();
             System.Attribute[] infoAttribute =
